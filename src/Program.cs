@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.ServiceProcess;
+using System.Reflection;
+
+namespace LipsyncBuilder
+{
+  /// <summary>
+  /// Runs as a Windows service, or with -CommandLine as a console loop for testing.
+  /// </summary>
+  public static class Program
+  {
+    private const string SettingsPath = "lipsync_builder_settings.xml";
+
+    /// <summary>
+    /// The main entry point for the application.
+    /// </summary>
+    public static void Main(string[] args)
+    {
+      Settings settings;
+      // The settings file is looked up relative to the current directory, which is checked before
+      // the service sets its own directory.
+      bool initSettingsSuccess = InitSettings(out settings);
+
+      if (!initSettingsSuccess)
+      {
+        Console.WriteLine("Failed to initialize the settings");
+        return;
+      }
+
+      // This allows for testing of the service in command line without having to install
+      if (args.Length > 0 && string.Compare(args[0], "-CommandLine", StringComparison.OrdinalIgnoreCase) == 0)
+      {
+        Console.Out.WriteLine("Running in command line mode");
+        LipsyncBuilderService lipsyncBuilder = new LipsyncBuilderService(settings);
+        lipsyncBuilder.Run();
+        // Run is expected to return after starting work, so the process is kept alive here.
+        while (true)
+        {
+          System.Threading.Thread.Sleep(100);
+        }
+      }
+
+      String pathToExe = Assembly.GetExecutingAssembly().Location;
+      String directory = Path.GetDirectoryName(pathToExe);
+      // Services start in the system directory. This makes relative paths resolve next to the
+      // executable.
+      Environment.CurrentDirectory = directory;
+
+      ServiceBase[] ServicesToRun;
+      ServicesToRun = new ServiceBase[] 
+			{ 
+				new LipsyncBuilderService(settings) 
+			};
+
+      ServiceBase.Run(ServicesToRun);
+    }
+
+    private static bool InitSettings(out Settings settings)
+    {
+      if (!File.Exists(SettingsPath))
+      {
+        Console.WriteLine("Failed to find settings file: lipsync_builder_settings.xml");
+        settings = null;
+        return false;
+      }
+
+      settings = new Settings(SettingsPath);
+      return true;
+    }
+  }
+}

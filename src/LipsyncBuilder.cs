@@ -61,8 +61,7 @@ namespace LipsyncBuilder
           {
             Utils.EmailErrors(settings, errors);
             string body = "** The service may require restarting **";
-            // The restart notice goes first, and no separator comes before the exception message.
-            body = body + ex.Message + Environment.NewLine;
+            body = body + Environment.NewLine + Environment.NewLine + ex.Message + Environment.NewLine;
             body = body + ex.StackTrace + Environment.NewLine;
             if (null != ex.InnerException) {
               body = body + "Inner exception: " + Environment.NewLine;
@@ -263,8 +262,8 @@ namespace LipsyncBuilder
 
       foreach (string bank in bankToProcess)
       {
-        // The trailing backslash makes the sync treat the bank as a folder.
-        string wavesFolderBankLocalPath = Path.Combine(settings.WavesFolderLocalPath, bank + "\\");
+        // The trailing separator makes the sync treat the bank as a folder.
+        string wavesFolderBankLocalPath = Path.Combine(settings.WavesFolderLocalPath, bank.Replace('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
         
         try
         {
@@ -313,7 +312,7 @@ namespace LipsyncBuilder
           string.Format("-wavesfolder {0}", settings.WavesFolderLocalPath),
           string.Format("-moduleexepath {0}", moduleExeLocalPath),
           string.Format("-facefxexepath {0}", settings.FaceFxExeLocalPath),
-          string.Format("-speechfolder {0}", bankToProcess)
+          string.Format("-speechfolder {0}", bankToProcess.Replace('\\', Path.DirectorySeparatorChar))
         };
 
         if (!string.IsNullOrEmpty(settings.LogfilePath))
@@ -339,7 +338,7 @@ namespace LipsyncBuilder
         if (!runSuccessful)
         {
           errors.AppendLine(string.Format("Failed to generate lipsync data after {0} attempt(s): {1}",
-            settings.MaxRetryAttempts, bankToProcess));
+            attempts, bankToProcess));
           // Only the errors from the last attempt are attached.
           errors.Append(visemeBuilder.Errors.ToString());
         }

@@ -17,9 +17,19 @@ namespace LipsyncBuilder
     /// </summary>
     public static void Main(string[] args)
     {
+      // This allows for testing of the service in command line without having to install
+      bool commandLine = args.Length > 0 && string.Compare(args[0], "-CommandLine", StringComparison.OrdinalIgnoreCase) == 0;
+
+      if (!commandLine)
+      {
+        String pathToExe = Assembly.GetExecutingAssembly().Location;
+        String directory = Path.GetDirectoryName(pathToExe);
+        // Services start in the system directory. This makes relative paths, the settings file's
+        // among them, resolve next to the executable.
+        Environment.CurrentDirectory = directory;
+      }
+
       Settings settings;
-      // The settings file is looked up relative to the current directory, which is checked before
-      // the service sets its own directory.
       bool initSettingsSuccess = InitSettings(out settings);
 
       if (!initSettingsSuccess)
@@ -28,8 +38,7 @@ namespace LipsyncBuilder
         return;
       }
 
-      // This allows for testing of the service in command line without having to install
-      if (args.Length > 0 && string.Compare(args[0], "-CommandLine", StringComparison.OrdinalIgnoreCase) == 0)
+      if (commandLine)
       {
         Console.Out.WriteLine("Running in command line mode");
         LipsyncBuilderService lipsyncBuilder = new LipsyncBuilderService(settings);
@@ -40,12 +49,6 @@ namespace LipsyncBuilder
           System.Threading.Thread.Sleep(100);
         }
       }
-
-      String pathToExe = Assembly.GetExecutingAssembly().Location;
-      String directory = Path.GetDirectoryName(pathToExe);
-      // Services start in the system directory. This makes relative paths resolve next to the
-      // executable.
-      Environment.CurrentDirectory = directory;
 
       ServiceBase[] ServicesToRun;
       ServicesToRun = new ServiceBase[] 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using Rockstar.AssetManager;
 using Rockstar.AssetManager.Interfaces;
@@ -35,7 +36,7 @@ namespace LipsyncBuilder.Tests
     {
       using (MailServer mailServer = new MailServer())
       {
-        string folder = Path.Combine(Path.GetTempPath(), "lipsync-builder-tests", Guid.NewGuid().ToString("N"));
+        string folder = Sandbox.NewFolder();
         Sandbox sandbox = new Sandbox(mailServer.Port, 60000, folder);
         foreach (string file in new[] { "LipsyncBuilder.exe", "Rockstar.AssetManager.dll" })
         {
@@ -65,8 +66,7 @@ namespace LipsyncBuilder.Tests
     [Fact]
     public void MainEndsWhenTheSettingsFileIsMissing()
     {
-      string folder = Path.Combine(Path.GetTempPath(), "lipsync-builder-tests", Guid.NewGuid().ToString("N"));
-      Directory.CreateDirectory(folder);
+      string folder = Sandbox.NewFolder();
       string currentDirectory = Environment.CurrentDirectory;
       TextWriter console = Console.Out;
       StringWriter output = new StringWriter();
@@ -143,7 +143,7 @@ namespace LipsyncBuilder.Tests
 
         new LipsyncBuilderService(new Settings(sandbox.SettingsPath)).Run();
 
-        System.Threading.Thread.Sleep(2000);
+        Thread.Sleep(2000);
         string depotList = Path.Combine(sandbox.Depot, "lipsync", "pending", "list.txt");
         Assert.Equal(list, File.ReadAllText(depotList));
         Assert.Equal(pendingWaves, File.ReadAllText(Path.Combine(sandbox.Depot, "audio", "pending_waves", "PC", "PACK.xml")));

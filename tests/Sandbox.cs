@@ -20,10 +20,9 @@ namespace LipsyncBuilder.Tests
 
     public Sandbox(int smtpPort, int refreshFrequency, string settingsFolder = null)
     {
-      Root = Path.Combine(Path.GetTempPath(), "lipsync-builder-tests", Guid.NewGuid().ToString("N"));
+      Root = NewFolder();
       Depot = Path.Combine(Root, "depot");
       Workspace = Path.Combine(Root, "workspace");
-      Directory.CreateDirectory(Root);
       XElement settings = XElement.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lipsync_builder_settings.xml"));
       settings.SetElementValue("P4Port", Depot);
       settings.SetElementValue("P4Workspace", Workspace);
@@ -39,6 +38,14 @@ namespace LipsyncBuilder.Tests
     }
 
     public string Root { get; private set; }
+
+    /// <summary>
+    /// Makes an empty temporary folder.
+    /// </summary>
+    public static string NewFolder()
+    {
+      return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lipsync-builder-tests", Guid.NewGuid().ToString("N"))).FullName;
+    }
 
     public string Depot { get; private set; }
 

@@ -8,26 +8,23 @@ using Rockstar.AssetManager.Interfaces;
 namespace Rockstar.AssetManager
 {
   /// <summary>
-  /// Maps a depot path such as //depot/a/b to DepotFolder/a/b and WorkspaceFolder/a/b. Locks and
-  /// the change list counter are kept in DepotFolder/.meta, apart from the depot's files.
+  /// Maps a depot path such as //depot/a/b to a/b in the depot folder and in the workspace folder.
+  /// Locks and the change list counter are kept in the depot folder's .meta, apart from its files.
   /// </summary>
   public class FolderAssetManager : IAssetManager
   {
+    private readonly string depotFolder;
+    private readonly string workspaceFolder;
+    private readonly string user;
     private readonly string depotRoot;
 
     public FolderAssetManager(string depotFolder, string workspaceFolder, string user, string depotRoot)
     {
-      DepotFolder = Path.GetFullPath(depotFolder);
-      WorkspaceFolder = Path.GetFullPath(workspaceFolder);
-      User = user;
+      this.depotFolder = Path.GetFullPath(depotFolder);
+      this.workspaceFolder = Path.GetFullPath(workspaceFolder);
+      this.user = user;
       this.depotRoot = depotRoot.Replace('\\', '/').TrimEnd('/');
     }
-
-    public string DepotFolder { get; private set; }
-
-    public string WorkspaceFolder { get; private set; }
-
-    public string User { get; private set; }
 
     public string GetLocalPath(string path)
     {
@@ -40,7 +37,7 @@ namespace Rockstar.AssetManager
     /// </summary>
     public bool GetLatest(string path, bool force)
     {
-      if (!Directory.Exists(DepotFolder))
+      if (!Directory.Exists(depotFolder))
       {
         return false;
       }
@@ -63,7 +60,7 @@ namespace Rockstar.AssetManager
 
       foreach (string file in Directory.GetFiles(depotPath, "*", SearchOption.AllDirectories))
       {
-        CopyFile(file, WorkspacePath(file.Substring(DepotFolder.Length + 1)));
+        CopyFile(file, WorkspacePath(file.Substring(depotFolder.Length + 1)));
       }
 
       return true;
@@ -80,12 +77,12 @@ namespace Rockstar.AssetManager
     public FileStatus GetFileStatus(string path)
     {
       string owner = LockOwner(RelativePath(path));
-      return new FileStatus { IsLocked = null != owner, IsLockedByMe = User == owner };
+      return new FileStatus { IsLocked = null != owner, IsLockedByMe = user == owner };
     }
 
     public IChangeList CreateChangeList(string description)
     {
-      string counterPath = Path.Combine(DepotFolder, ".meta", "changes");
+      string counterPath = Path.Combine(depotFolder, ".meta", "changes");
       Directory.CreateDirectory(Path.GetDirectoryName(counterPath));
       int number = File.Exists(counterPath) ? int.Parse(File.ReadAllText(counterPath)) + 1 : 1;
       File.WriteAllText(counterPath, number.ToString());
@@ -105,11 +102,11 @@ namespace Rockstar.AssetManager
       }
 
       string fullPath = Path.GetFullPath(normalized).Replace('\\', '/').TrimEnd('/');
-      string workspace = WorkspaceFolder.Replace('\\', '/') + "/";
+      string workspace = workspaceFolder.Replace('\\', '/') + "/";
 
       if (!fullPath.StartsWith(workspace, StringComparison.Ordinal))
       {
-        throw new ArgumentException(path + " is neither under " + depotRoot + " nor in the workspace " + WorkspaceFolder);
+        throw new ArgumentException(path + " is neither under " + depotRoot + " nor in the workspace " + workspaceFolder);
       }
 
       return fullPath.Substring(workspace.Length);
@@ -117,12 +114,12 @@ namespace Rockstar.AssetManager
 
     internal string DepotPath(string relativePath)
     {
-      return Path.Combine(DepotFolder, relativePath);
+      return Path.Combine(depotFolder, relativePath);
     }
 
     internal string WorkspacePath(string relativePath)
     {
-      return Path.Combine(WorkspaceFolder, relativePath);
+      return Path.Combine(workspaceFolder, relativePath);
     }
 
     internal static void CopyFile(string from, string to)
@@ -132,26 +129,26 @@ namespace Rockstar.AssetManager
     }
 
     /// <summary>
-    /// Locks the file for User. Returns false when another user holds the lock.
+    /// Locks the file for this user. Returns false when another user holds the lock.
     /// </summary>
     internal bool Lock(string relativePath)
     {
       string owner = LockOwner(relativePath);
 
-      if (null != owner && User != owner)
+      if (null != owner && user != owner)
       {
         return false;
       }
 
       string lockPath = LockPath(relativePath);
       Directory.CreateDirectory(Path.GetDirectoryName(lockPath));
-      File.WriteAllText(lockPath, User);
+      File.WriteAllText(lockPath, user);
       return true;
     }
 
     internal void Unlock(string relativePath)
     {
-      if (User == LockOwner(relativePath))
+      if (user == LockOwner(relativePath))
       {
         File.Delete(LockPath(relativePath));
       }
@@ -165,7 +162,7 @@ namespace Rockstar.AssetManager
 
     private string LockPath(string relativePath)
     {
-      return Path.Combine(DepotFolder, ".meta", "locks", relativePath);
+      return Path.Combine(depotFolder, ".meta", "locks", relativePath);
     }
   }
 }

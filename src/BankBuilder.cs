@@ -221,7 +221,18 @@ namespace LipsyncBuilder
           // Submissions already made for earlier pairs stay.
           IChangeList changeList = assetManager.CreateChangeList("Wave Rebuild of " + packName + " pack [" + platform + "]");
 
-          if (!MarkBanksForRebuildHelper(changeList, platform, packName, paths))
+          bool marked = false;
+
+          try
+          {
+            marked = MarkBanksForRebuildHelper(changeList, platform, packName, paths);
+          }
+          catch (Exception ex)
+          {
+            errors.AppendLine(ex.Message);
+          }
+
+          if (!marked)
           {
             errors.AppendLine("Failed to mark banks for rebuild: " + packName);
             changeList.Revert(true);
@@ -383,10 +394,10 @@ namespace LipsyncBuilder
           {
             XAttribute operationAttr = pendingWavesElem.Attribute("operation");
 
-            // A node already marked "remove" is left alone, and the walk goes on below it with the
-            // same parent.
+            // A node already marked "remove" is left as it is, and the walk goes on below it.
             if (null != operationAttr && operationAttr.Value.ToLower() == "remove")
             {
+              docParent = pendingWavesElem;
               continue;
             }
           }

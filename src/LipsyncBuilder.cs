@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Rockstar.AssetManager.Interfaces;
 
@@ -303,20 +304,20 @@ namespace LipsyncBuilder
       {
         List<string> argsList = new List<string>
         {
-          string.Format("-assetserver {0}", settings.P4Port),
-          string.Format("-assetproject {0}", settings.P4Workspace),
-          string.Format("-assetusername {0}", settings.P4User),
-          string.Format("-assetpassword {0}", settings.P4Password),
-          string.Format("-depotroot {0}", settings.P4DepotRoot),
-          string.Format("-projectsettings {0}", projectSettingsLocalPath),
-          string.Format("-wavesfolder {0}", settings.WavesFolderLocalPath),
-          string.Format("-moduleexepath {0}", moduleExeLocalPath),
-          string.Format("-facefxexepath {0}", settings.FaceFxExeLocalPath),
-          string.Format("-speechfolder {0}", bankToProcess.Replace('\\', Path.DirectorySeparatorChar))
+          string.Format("-assetserver {0}", Quote(settings.P4Port)),
+          string.Format("-assetproject {0}", Quote(settings.P4Workspace)),
+          string.Format("-assetusername {0}", Quote(settings.P4User)),
+          string.Format("-assetpassword {0}", Quote(settings.P4Password)),
+          string.Format("-depotroot {0}", Quote(settings.P4DepotRoot)),
+          string.Format("-projectsettings {0}", Quote(projectSettingsLocalPath)),
+          string.Format("-wavesfolder {0}", Quote(settings.WavesFolderLocalPath)),
+          string.Format("-moduleexepath {0}", Quote(moduleExeLocalPath)),
+          string.Format("-facefxexepath {0}", Quote(settings.FaceFxExeLocalPath)),
+          string.Format("-speechfolder {0}", Quote(bankToProcess.Replace('\\', Path.DirectorySeparatorChar)))
         };
 
         if (!string.IsNullOrEmpty(settings.LogfilePath))
-          argsList.Add("-logfile " + settings.LogfilePath);
+          argsList.Add("-logfile " + Quote(settings.LogfilePath));
 
         string args = string.Join(" ", argsList);
 
@@ -345,6 +346,16 @@ namespace LipsyncBuilder
       }
       
       return true;
+    }
+
+    /// <summary>
+    /// Puts an argument value in double quotes, so that a value with spaces reaches the tool as one
+    /// argument. A quote in the value, and backslashes before it or at the end, are escaped.
+    /// </summary>
+    private static string Quote(string value)
+    {
+      string escaped = Regex.Replace(value ?? string.Empty, "(\\\\*)\"", "$1$1\\\"");
+      return "\"" + Regex.Replace(escaped, "(\\\\+)$", "$1$1") + "\"";
     }
 
     private bool MoveProcessedFile(string file)

@@ -78,7 +78,9 @@ namespace LipsyncBuilder
           lipsyncProcess.ExitCode, String.Join(" ", maskedArgs)));
       }
 
-      return lipsyncProcess.ExitCode == 0;
+      bool exitedWithZero = lipsyncProcess.ExitCode == 0;
+      lipsyncProcess.Dispose();
+      return exitedWithZero;
     }
 
     void lipsyncProcess_ErrorDataReceived(object sender, DataReceivedEventArgs e)

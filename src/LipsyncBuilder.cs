@@ -201,7 +201,7 @@ namespace LipsyncBuilder
       // Lists the folder again, because the cleanup step may have deleted or rewritten files.
       foreach (string fileName in Directory.GetFiles(watchLocalPath, "*.txt"))
       {
-        ISet<string> bankToProcess = new HashSet<string>();
+        ISet<string> banksToProcess = new HashSet<string>();
         StreamReader reader = new StreamReader(fileName);
 
         string path;
@@ -214,12 +214,12 @@ namespace LipsyncBuilder
             continue;
           }
 
-          bankToProcess.Add(path);
+          banksToProcess.Add(path);
         }
 
         reader.Close();
         
-        bankToProcess = RemoveInvalidBanks(bankToProcess);
+        banksToProcess = RemoveInvalidBanks(banksToProcess);
         
         string processedFileName = Path.GetFileName(fileName);
         string processedFilePath = Path.Combine(settings.ProcessedPath, processedFileName);
@@ -228,21 +228,19 @@ namespace LipsyncBuilder
         if (File.Exists(processedFilePath))
         {
           // NOTE: Set file back to read/write in case it is set to readonly (Perforce does this)
-          var processedFileInfo = new FileInfo(processedFilePath);
-          processedFileInfo.IsReadOnly = false;
+          new FileInfo(processedFilePath).IsReadOnly = false;
         }
         
         File.Copy(fileName, processedFilePath, true);
 
         // NOTE: Set file back to read/write in case it is set to readonly (Perforce does this)
-        var processedFileSetReadWriteInfo = new FileInfo(processedFilePath);
-        processedFileSetReadWriteInfo.IsReadOnly = false;
+        new FileInfo(processedFilePath).IsReadOnly = false;
         
-        if (bankToProcess.Any())
+        if (banksToProcess.Any())
         {
-          if (!GenerateLipsyncData(bankToProcess))
+          if (!GenerateLipsyncData(banksToProcess))
           {
-            errors.AppendLine("Failed to generate lipsync data for bank(s): " + string.Join(", ", bankToProcess));
+            errors.AppendLine("Failed to generate lipsync data for bank(s): " + string.Join(", ", banksToProcess));
           }
         }
         
@@ -257,11 +255,11 @@ namespace LipsyncBuilder
       }
     }
 
-    private ISet<string> RemoveInvalidBanks(IEnumerable<string> bankToProcess)
+    private ISet<string> RemoveInvalidBanks(IEnumerable<string> banksToProcess)
     {
       ISet<string> validBanks = new HashSet<string>();
 
-      foreach (string bank in bankToProcess)
+      foreach (string bank in banksToProcess)
       {
         // The trailing separator makes the sync treat the bank as a folder.
         string wavesFolderBankLocalPath = Path.Combine(settings.WavesFolderLocalPath, bank.Replace('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
@@ -366,8 +364,8 @@ namespace LipsyncBuilder
       {
         // The file must be checked out before the change list can move it.
         var checkedOutAsset = changeList.CheckoutAsset(file);
-        string changeListFileName = Path.GetFileName(file);
-        string newFile = Path.Combine(pendingBankBuildPath, changeListFileName);
+        string fileName = Path.GetFileName(file);
+        string newFile = Path.Combine(pendingBankBuildPath, fileName);
 
         if (!changeList.MoveAsset(checkedOutAsset, newFile))
         {

@@ -75,7 +75,7 @@ namespace LipsyncBuilder
         // "-assetpassword abc -x" becomes "-assetpassword **** -x".
         string maskedArgs = null == args ? args : Regex.Replace(args, @"-assetpassword\s+\S+", "-assetpassword ****", RegexOptions.IgnoreCase);
         errors.AppendLine(String.Format("{0} failed with exit code {1}. Args were {2}", visemeBuilderLocalPath,
-          lipsyncProcess.ExitCode, String.Join(" ", maskedArgs)));
+          lipsyncProcess.ExitCode, maskedArgs));
       }
 
       bool exitedWithZero = lipsyncProcess.ExitCode == 0;
@@ -91,8 +91,7 @@ namespace LipsyncBuilder
         return;
       }
 
-      string line = e.Data;
-      line = line.Trim();
+      string line = e.Data.Trim();
       Console.WriteLine(line);
       errors.AppendLine(line);
     }

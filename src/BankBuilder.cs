@@ -175,11 +175,11 @@ namespace LipsyncBuilder
 
       // If any pack file is locked by someone else, nothing is changed and true is returned. The
       // list file stays in place and is retried on the next pass.
-      bool isAnyFileLockedOrNotMarkedForAdd = false;
+      bool isAnyFileLockedByOther = false;
 
       foreach (KeyValuePair<string, IList<string>> kvp in packMapping)
       {
-        if (isAnyFileLockedOrNotMarkedForAdd)
+        if (isAnyFileLockedByOther)
         {
           break;
         }
@@ -199,13 +199,13 @@ namespace LipsyncBuilder
 
           if (fileStatus.IsLocked && !fileStatus.IsLockedByMe)
           {
-            isAnyFileLockedOrNotMarkedForAdd = true;
+            isAnyFileLockedByOther = true;
             break;
           }
         }
       }
 
-      if (isAnyFileLockedOrNotMarkedForAdd)
+      if (isAnyFileLockedByOther)
       {
         return true;
       }
@@ -372,7 +372,7 @@ namespace LipsyncBuilder
 
       foreach (XElement bankElem in bankElems)
       {
-        List<XElement> innermostElems = new List<XElement> { bankElem };
+        List<XElement> chainElems = new List<XElement> { bankElem };
 
         // Collects the ancestors from the outermost down. Elements named "PendingWaves" are left
         // out, because the document root takes their place.
@@ -380,15 +380,15 @@ namespace LipsyncBuilder
         {
           if (parent.Name.LocalName != "PendingWaves")
           {
-            innermostElems.Insert(0, parent);
+            chainElems.Insert(0, parent);
           }
         }
 
         XElement docParent = doc.Root;
 
-        foreach (XElement innermostElem in innermostElems)
+        foreach (XElement chainElem in chainElems)
         {
-          XElement pendingWavesElem = FindExistingElement(docParent, innermostElem);
+          XElement pendingWavesElem = FindExistingElement(docParent, chainElem);
 
           if (null != pendingWavesElem)
           {
@@ -404,7 +404,7 @@ namespace LipsyncBuilder
           else
           {
             // Copies only the attributes and name. Children are added later as the walk descends.
-            pendingWavesElem = new XElement(innermostElem);
+            pendingWavesElem = new XElement(chainElem);
             pendingWavesElem.RemoveNodes();
 
             bool isBank = false;

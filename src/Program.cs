@@ -41,8 +41,8 @@ namespace LipsyncBuilder
       if (commandLine)
       {
         Console.Out.WriteLine("Running in command line mode");
-        LipsyncBuilderService lipsyncBuilder = new LipsyncBuilderService(settings);
-        lipsyncBuilder.Run();
+        LipsyncBuilderService service = new LipsyncBuilderService(settings);
+        service.Run();
         // Run is expected to return after starting work, so the process is kept alive here.
         while (true)
         {

@@ -390,18 +390,9 @@ namespace LipsyncBuilder
         {
           XElement pendingWavesElem = FindExistingElement(docParent, chainElem);
 
-          if (null != pendingWavesElem)
-          {
-            XAttribute operationAttr = pendingWavesElem.Attribute("operation");
-
-            // A node already marked "remove" is left as it is, and the walk goes on below it.
-            if (null != operationAttr && operationAttr.Value.ToLower() == "remove")
-            {
-              docParent = pendingWavesElem;
-              continue;
-            }
-          }
-          else
+          // An existing node, one marked "remove" too, is left as it is, and the walk goes on below
+          // it.
+          if (null == pendingWavesElem)
           {
             // Copies only the attributes and name. Children are added later as the walk descends.
             pendingWavesElem = new XElement(chainElem);
